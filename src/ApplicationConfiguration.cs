@@ -1,0 +1,14 @@
+namespace PalManager;
+
+internal static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Must run before any form is created; these settings affect controls made afterwards.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
