@@ -63,8 +63,9 @@ internal static class Program
     static int Client(string cmd)
     {
         // Passing -1 attaches to the parent process console so output reaches the calling shell.
-        AttachConsole(-1);
-        const string FallbackJson = "{\"ok\":false,\"state\":\"unknown\",\"pid\":null,\"uptimeSec\":null,\"ramMB\":null,\"message\":\"PalManager not running\"}";
+        // Best effort: kernel32 is missing outside Windows (Mono), where the console is already ours.
+        try { AttachConsole(-1); } catch { }
+        const string FallbackJson = "{\"ok\":false,\"state\":\"unknown\",\"pid\":null,\"uptime\":null,\"ramMB\":null,\"msg\":\"PalManager not running\"}";
         var first = SendCmd(cmd, 3000) ?? FallbackJson;
         var result = first;
         // Reply file and console writes are best effort; a failure in one does not stop the exit

@@ -73,7 +73,7 @@ public partial class MainForm : Form
         // commands have a window handle to marshal to.
         Shown += (_, _) =>
         {
-            // Remote control pipe: ElvoRioControl (status/start/stop/forcestop/restart/update/save/backup, show)
+            // Remote control pipe: Program.PipeName (status/start/stop/forcestop/restart/update/save/backup, show)
             new Thread(PipeLoop) { IsBackground = true }.Start();
         };
     }
@@ -533,14 +533,20 @@ public partial class MainForm : Form
             {
                 // The pipe ACL gives the current user full control and explicitly denies network
                 // logons, so only local sessions of this user can connect.
-                var sec = new PipeSecurity();
-                var mySid = WindowsIdentity.GetCurrent().User!;
-                sec.AddAccessRule(new PipeAccessRule(mySid, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
+                // Elsewhere (Mono) there is no Windows identity to build it from, and the pipe opens
+                // without one.
+                PipeSecurity? sec = null;
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    sec = new PipeSecurity();
+                    var mySid = WindowsIdentity.GetCurrent().User!;
+                    sec.AddAccessRule(new PipeAccessRule(mySid, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
+                }
                 // Only one instance is allowed, so one client is served at a time. A new pipe is
                 // created after each command.
-                using var server = NamedPipeServerStreamAcl.Create(
-                    "ElvoRioControl",
+                using var server = new NamedPipeServerStream(
+                    Program.PipeName,
                     PipeDirection.InOut,
                     1,
                     PipeTransmissionMode.Byte,
@@ -571,8 +577,8 @@ public partial class MainForm : Form
     {
         if (cmd != "show") Log("[remote] " + cmd);
         // Runs on the UI thread, since the commands touch controls and shared state.
-        var (ok, msg) = await Invoke(() => Dispatch(cmd));
-        return Invoke(() => Reply(ok, msg));
+        var (ok, msg) = await (Task<(bool ok, string msg)>)Invoke(() => Dispatch(cmd));
+        return (string)Invoke(() => Reply(ok, msg));
     }
 
     private async Task<(bool ok, string msg)> Dispatch(string cmd)

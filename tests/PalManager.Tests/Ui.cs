@@ -1,0 +1,107 @@
+using System.Reflection;
+using System.Text.Json;
+using PalManager;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PalManager.Tests;
+
+/// <summary>
+/// One Windows Forms thread for the whole run, with the data folder (XDG_DATA_HOME) set before
+/// MainForm reads it. Forms are built and driven on that thread, as the program does.
+/// </summary>
+internal static class Ui
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "palmanager-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string DataDir = Path.Combine(Root, "data", "ElvoRio");
+    public static readonly List<Exception> Errors = new();
+    private static readonly Control marshal;
+
+    static Ui()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Directory.CreateDirectory(DataDir);
+        Control? c = null;
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() =>
+        {
+            Application.ThreadException += (_, e) => Errors.Add(e.Exception);
+            c = new Control();
+            c.CreateControl();
+            _ = c.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait();
+        marshal = c!;
+    }
+
+    public static T On<T>(Func<T> f) => (T)marshal.Invoke(f);
+    public static void On(Action a) => marshal.Invoke(a);
+
+    public static string NewDir(string name)
+    {
+        var d = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>Writes palmanager.json (a fresh, existing server folder unless set) and builds the form.</summary>
+    public static MainForm NewForm(Action<Config>? setup = null)
+    {
+        var cfg = new Config { ServerFolder = NewDir("server") };
+        setup?.Invoke(cfg);
+        File.WriteAllText(Path.Combine(DataDir, "palmanager.json"), JsonSerializer.Serialize(cfg));
+        return On(() => { var f = new MainForm(); _ = f.Handle; return f; });
+    }
+
+    public static T Get<T>(object o, string field)
+    {
+        for (var t = o.GetType(); t != null; t = t.BaseType)
+            if (t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly) is { } fi)
+                return (T)fi.GetValue(o)!;
+        return default!;
+    }
+
+    /// <summary>Calls a private method of the form on the UI thread and, for a Task, waits for it.</summary>
+    public static object? Call(object o, string method, params object?[] args)
+    {
+        var m = o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(x => x.Name == method && x.GetParameters().Length == args.Length);
+        var r = On(() => m.Invoke(o, args));
+        if (r is Task task)
+        {
+            task.Wait(TimeSpan.FromSeconds(120));
+            return task.GetType().GetProperty("Result")?.GetValue(task);
+        }
+        return r;
+    }
+
+    /// <summary>Finds a control of the form by its text, as a user would, on any tab.</summary>
+    public static T Find<T>(Control root, string text) where T : Control =>
+        On(() => All(root).OfType<T>().First(c => c.Text == text));
+
+    /// <summary>Raises a button's Click (PerformClick does nothing on a form that is not shown).</summary>
+    public static void Click(Control root, string text)
+    {
+        var b = Find<Button>(root, text);
+        On(() => typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(b, new object[] { EventArgs.Empty }));
+    }
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+    public static string Log(MainForm f) => On(() => Get<TextBox>(f, "log").Text);
+
+    public static bool WaitFor(Func<bool> condition, int seconds = 20)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        while (DateTime.Now < until)
+        {
+            if (On(condition)) return true;
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+}
