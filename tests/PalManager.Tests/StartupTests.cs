@@ -31,9 +31,8 @@ public class StartupTests
         Ui.Click(f, "Save config");
         Assert.Contains("Config saved.", Ui.Log(f));
 
-        var saved = JsonSerializer.Deserialize<Config>(File.ReadAllText(Path.Combine(Ui.DataDir, "palmanager.json")))!;
+        var (saved, again) = Ui.On(() => (JsonSerializer.Deserialize<Config>(File.ReadAllText(Path.Combine(Ui.DataDir, "palmanager.json")))!, new MainForm()));
         Assert.Equal((27015, 27020, "-useperfthreads"), (saved.GamePort, saved.QueryPort, saved.ExtraArgs));
-        var again = Ui.On(() => { var g = new MainForm(); _ = g.Handle; return g; });
         Assert.Equal((27015m, 27020m, "-useperfthreads"), Ui.On(() => (Ui.Get<NumericUpDown>(again, "nGame").Value, Ui.Get<NumericUpDown>(again, "nQuery").Value, Ui.Get<TextBox>(again, "tExtra").Text)));
     }
 
@@ -42,20 +41,9 @@ public class StartupTests
     {
         var chosen = Ui.NewDir("chosen");
         var seen = new List<string>();
-        var answer = Ui.On(() => new System.Windows.Forms.Timer { Interval = 300 });
-        // Answers each box as a user would: OK on the disclaimer, then picks the folder and OK.
-        answer.Tick += (_, _) =>
-        {
-            foreach (var box in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList())
-            {
-                seen.Add(box.Text);
-                if (Ui.Get<object>(box, "owner") is FolderBrowserDialog picker) picker.SelectedPath = chosen;
-                Ui.Click(box, "OK");
-            }
-        };
-        Ui.On(answer.Start);
-        var f = Ui.NewForm(c => c.ServerFolder = Path.Combine(Ui.Root, "missing"));
-        Ui.On(answer.Stop);
+        MainForm f;
+        using (Ui.Answer("OK", chosen, seen))
+            f = Ui.NewForm(c => c.ServerFolder = Path.Combine(Ui.Root, "missing"));
         Assert.Equal(new[] { "PalManager", "Browse For Folder" }, seen);
         Assert.Equal(chosen, Ui.On(() => Ui.Get<TextBox>(f, "tFolder").Text));
         Ui.Call(f, "SaveCfg");

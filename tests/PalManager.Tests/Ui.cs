@@ -51,10 +51,16 @@ internal static class Ui
     /// <summary>Writes palmanager.json (a fresh, existing server folder unless set) and builds the form.</summary>
     public static MainForm NewForm(Action<Config>? setup = null)
     {
-        var cfg = new Config { ServerFolder = NewDir("server") };
+        var cfg = new Config { ServerFolder = NewDir("server"), BackupFolder = NewDir("backups") };
         setup?.Invoke(cfg);
-        File.WriteAllText(Path.Combine(DataDir, "palmanager.json"), JsonSerializer.Serialize(cfg));
-        return On(() => { var f = new MainForm(); _ = f.Handle; return f; });
+        // Written on the UI thread, so no other form's save comes between the file and the form.
+        return On(() =>
+        {
+            File.WriteAllText(Path.Combine(DataDir, "palmanager.json"), JsonSerializer.Serialize(cfg));
+            var f = new MainForm();
+            _ = f.Handle;
+            return f;
+        });
     }
 
     public static T Get<T>(object o, string field)
@@ -91,6 +97,26 @@ internal static class Ui
     }
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+    /// <summary>Until disposed, clicks <paramref name="button"/> on each modal box that opens, as a
+    /// user would; a folder picker gets <paramref name="folder"/> first. Titles go to <paramref name="seen"/>.</summary>
+    public static IDisposable Answer(string button, string? folder = null, List<string>? seen = null)
+    {
+        var t = On(() => new System.Windows.Forms.Timer { Interval = 200 });
+        t.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList())
+            {
+                seen?.Add(box.Text);
+                if (Get<object>(box, "owner") is FolderBrowserDialog picker) picker.SelectedPath = folder;
+                Click(box, button);
+            }
+        };
+        On(t.Start);
+        return new Stopper(() => On(t.Dispose));
+    }
+
+    private sealed class Stopper(Action stop) : IDisposable { public void Dispose() => stop(); }
 
     public static string Log(MainForm f) => On(() => Get<TextBox>(f, "log").Text);
 
