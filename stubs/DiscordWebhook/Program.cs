@@ -19,7 +19,7 @@ app.MapPost("/api/webhooks/{id}/{token}", (Message m) =>
     Console.WriteLine($"[{m.username}] {m.content}");
     return Results.NoContent();
 });
-Console.WriteLine($"Webhook stand-in listening on https://localhost:{port}/api/webhooks/<id>/<token>");
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"Webhook stand-in listening on https://localhost:{port}/api/webhooks/<id>/<token>"));
 app.Run();
 
 record Message(string? username, string? content);
