@@ -44,7 +44,9 @@ public class StartupTests
         MainForm f;
         using (Ui.Answer("OK", chosen, seen))
             f = Ui.NewForm(c => c.ServerFolder = Path.Combine(Ui.Root, "missing"));
-        Assert.Equal(new[] { "PalManager", "Browse For Folder" }, seen);
+        Assert.Equal(2, seen.Count);
+        Assert.StartsWith("PalManager is unofficial fan-made software.", seen[0]);
+        Assert.Equal("Browse For Folder", seen[1]);
         Assert.Equal(chosen, Ui.On(() => Ui.Get<TextBox>(f, "tFolder").Text));
         Ui.Call(f, "SaveCfg");
         Assert.Equal(chosen, JsonSerializer.Deserialize<Config>(File.ReadAllText(Path.Combine(Ui.DataDir, "palmanager.json")))!.ServerFolder);

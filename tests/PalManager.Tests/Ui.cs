@@ -99,7 +99,8 @@ internal static class Ui
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
     /// <summary>Until disposed, clicks <paramref name="button"/> on each modal box that opens, as a
-    /// user would; a folder picker gets <paramref name="folder"/> first. Titles go to <paramref name="seen"/>.</summary>
+    /// user would; a folder picker gets <paramref name="folder"/> first. Each box's message (else its
+    /// title) goes to <paramref name="seen"/>.</summary>
     public static IDisposable Answer(string button, string? folder = null, List<string>? seen = null)
     {
         var t = On(() => new System.Windows.Forms.Timer { Interval = 200 });
@@ -107,7 +108,7 @@ internal static class Ui
         {
             foreach (var box in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList())
             {
-                seen?.Add(box.Text);
+                seen?.Add(Get<string>(box, "msgbox_text") ?? box.Text);
                 if (Get<object>(box, "owner") is FolderBrowserDialog picker) picker.SelectedPath = folder;
                 Click(box, button);
             }
