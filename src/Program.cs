@@ -533,8 +533,8 @@ public partial class MainForm : Form
             {
                 // The pipe ACL gives the current user full control and explicitly denies network
                 // logons, so only local sessions of this user can connect.
-                // Elsewhere (Mono) there is no Windows identity to build it from, and the pipe opens
-                // without one.
+                // It is built on Windows only: under Mono there is no Windows identity to build it
+                // from, and the pipe opens without one.
                 PipeSecurity? sec = null;
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
