@@ -26,6 +26,17 @@ internal static class Ui
         var t = new Thread(() =>
         {
             Application.ThreadException += (_, e) => Errors.Add(e.Exception);
+            // A box that no test answers would block its test for good: after 5 to 10 s it is
+            // closed and noted, so the test fails instead of hanging.
+            var watchdog = new System.Windows.Forms.Timer { Interval = 5000 };
+            var open = new List<Form>();
+            watchdog.Tick += (_, _) =>
+            {
+                var now = Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList();
+                foreach (var box in now.Intersect(open)) { Errors.Add(new Exception("Unanswered box: " + box.Text)); box.Close(); }
+                open = now;
+            };
+            watchdog.Start();
             c = new Control();
             c.CreateControl();
             _ = c.Handle;
