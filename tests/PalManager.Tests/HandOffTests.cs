@@ -3,7 +3,6 @@ using System.Text;
 
 namespace PalManager.Tests;
 
-/// <summary>The jobs that hand off to the Discord webhook and Explorer stand-ins in stubs/.</summary>
 public class HandOffTests : IDisposable
 {
     private readonly Process hook;
@@ -14,11 +13,11 @@ public class HandOffTests : IDisposable
     {
         var port = ServerTests.FreePort();
         url = $"https://localhost:{port}/api/webhooks/1/secret-token";
-        var dll = Path.Combine(ServerTests.Repo, "stubs", "DiscordWebhook", "bin", "Debug", "net10.0", "DiscordWebhook.dll");
+        var dll = Path.Combine(ServerTests.Repo, "stubs/DiscordWebhook/bin/Debug/net10.0/DiscordWebhook.dll");
         hook = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 })!;
         hook.OutputDataReceived += (_, e) => { if (e.Data != null) lock (got) got.Add(e.Data); };
         hook.BeginOutputReadLine();
-        // The first line says it is listening; what it receives comes after.
+        // The first line says it listens.
         Assert.True(SpinWait.SpinUntil(() => { lock (got) return got.Count > 0; }, 20000));
     }
 

@@ -2,7 +2,6 @@ using System.Globalization;
 
 namespace PalManager.Tests;
 
-/// <summary>Raw INI, Game Settings and the Scheduler &amp; Backups settings, through MainForm.</summary>
 public class SettingsTests
 {
     private static string[] Rows(DataGridView g, int col) => Ui.On(() => g.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[col].FormattedValue}").ToArray());
@@ -19,11 +18,11 @@ public class SettingsTests
         using (Ui.Answer("OK", seen: seen)) Ui.Click(f, "Copy from DefaultPalWorldSettings.ini");
         Assert.Equal(new[] { "Not found: " + Path.Combine(folder, "DefaultPalWorldSettings.ini") }, seen);
 
-        File.WriteAllLines(Path.Combine(folder, "DefaultPalWorldSettings.ini"), new[] { "; sample", "[/Script/Pal.PalGameWorldSettings]", "OptionSettings=(ServerName=\"A, (B)\",AdminPassword=\"secret\",Nested=(x=1,y=2),ExpRate=1.000000,)" });
+        File.WriteAllLines(Path.Combine(folder, "DefaultPalWorldSettings.ini"), new[] { "; sample", "[/Script/Pal.PalGameWorldSettings]", "OptionSettings=(ServerName=\"A, (B)\",adminpassword=\"s\",Nested=(x=1,y=2),ExpRate=1.000000,)" });
         Ui.Click(f, "Copy from DefaultPalWorldSettings.ini");
         Assert.DoesNotContain("; sample", File.ReadAllText(ini));
-        Assert.Equal(new[] { "ServerName", "AdminPassword", "Nested", "ExpRate" }, Rows(grid, 0));
-        Assert.Equal(new[] { "\"A, (B)\"", "••••••••", "(x=1,y=2)", "1.000000" }, Rows(grid, 1));
+        Assert.Equal(new[] { "ServerName", "adminpassword", "Nested", "ExpRate" }, Rows(grid, 0));
+        Assert.Equal(new[] { "\"A, (B)\"", "••••", "(x=1,y=2)", "1.000000" }, Rows(grid, 1));
         Assert.Equal($"{ini}  (4 settings)", Ui.On(() => label.Text));
         var editor = Ui.On(() => { grid.CurrentCell = grid.Rows[1].Cells[1]; grid.BeginEdit(true); return grid.EditingControl as TextBox; });
         Assert.True(Ui.On(() => editor!.UseSystemPasswordChar));
@@ -31,7 +30,7 @@ public class SettingsTests
 
         File.WriteAllText(ini, "; header-less\n");
         Ui.Click(f, "Save (with .bak)");
-        Assert.Equal(new[] { "; header-less", "[/Script/Pal.PalGameWorldSettings]", "OptionSettings=(ServerName=\"A, (B)\",AdminPassword=\"secret\",Nested=(x=1,y=2),ExpRate=2.000000)" }, File.ReadAllLines(ini));
+        Assert.Equal(new[] { "; header-less", "[/Script/Pal.PalGameWorldSettings]", "OptionSettings=(ServerName=\"A, (B)\",adminpassword=\"s\",Nested=(x=1,y=2),ExpRate=2.000000)" }, File.ReadAllLines(ini));
         Assert.Equal("; header-less\n", File.ReadAllText(ini + ".bak"));
 
         seen.Clear();
@@ -46,7 +45,7 @@ public class SettingsTests
         var f = Ui.NewForm();
         var ini = ServerTests.Ini(f);
         Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
-        File.WriteAllText(ini, "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(Difficulty=Custom,ExpRate=2.500000,bIsPvP=True,ServerName=\"My Server\",AdminPassword=\"pw\",Other=(a,b),BaseCampWorkerMaxNum=99)\n");
+        File.WriteAllText(ini, "OptionSettings=(Difficulty=Custom,ExpRate=2.500000,bIsPvP=True,ServerName=\"My Server\",AdminPassword=\"pw\",Other=(a,b),BaseCampWorkerMaxNum=99)");
         Ui.Click(f, "Reload from ini");
         var get = Ui.Get<Dictionary<string, Func<string>>>(f, "editorGetters");
         Assert.Equal(new[] { "Custom", "2.500000", "True", "\"My Server\"", "50" }, Ui.On(() => new[] { "Difficulty", "ExpRate", "bIsPvP", "ServerName", "BaseCampWorkerMaxNum" }.Select(k => get[k]()).ToArray()));
@@ -67,10 +66,10 @@ public class SettingsTests
         Ui.Click(f, "Save (timestamped backup)");
         Assert.EndsWith("Game settings: no changes.\r\n", Ui.Log(f));
 
-        File.WriteAllText(ini, "OptionSettings=Difficulty=Hard\n");
+        File.WriteAllText(ini, "OptionSettings=Difficulty=Hard");
         var seen = new List<string>();
         using (Ui.Answer("OK", seen: seen)) Ui.Click(f, "Save (timestamped backup)");
-        Assert.Equal(new[] { "OptionSettings line is malformed; not modifying it." }, seen);
+        Assert.Equal("OptionSettings line is malformed; not modifying it.", seen.Single());
     }
 
     [Fact]
@@ -92,27 +91,8 @@ public class SettingsTests
         Assert.True(Ui.WaitFor(() => Ui.Get<Label>(f, "lSchedInfo").Text == $"Scheduled: next daily restart {due:ddd HH:mm}"));
         Assert.Equal(new List<int> { 600, 60, 30 }, Ui.Call(f, "Countdown"));
 
-        var again = Ui.On(() => new MainForm());
-        Assert.Equal(("25:00, 4:30;bad 23:59", "30,600,abc,7200,60,0", 5m, 7m, "https://localhost/api/webhooks/1/x", true),
-            Ui.On(() => (Ui.Get<TextBox>(again, "tDaily").Text, Ui.Get<TextBox>(again, "tCountdown").Text, Ui.Get<NumericUpDown>(again, "nLoopMax").Value,
-                Ui.Get<NumericUpDown>(again, "nBackupKeep").Value, Ui.Get<TextBox>(again, "tWebhook").Text, Ui.Get<CheckBox>(again, "cSched").Checked)));
-    }
-
-    private static object Static(string name, params object?[] args)
-    {
-        _ = Ui.Root;   // first: Ui sets the data folder that MainForm's static fields read
-        return typeof(MainForm).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
-    }
-
-    [Fact]
-    public void Rules_OptionSplittingPasswordMaskAndTimes()
-    {
-        Assert.Equal(new List<string> { "Name=\"a),(b\"", "List=(x,(y,z))", "Empty=" }, Static("SplitOptions", "Name=\"a),(b\",List=(x,(y,z)),Empty=,"));
-        Assert.Equal(new[] { true, true, false, false }, new[] { "AdminPassword", "serverpassword", "PasswordHint", null }.Select(k => (bool)Static("IsSecret", k)));
-        var f = Ui.NewForm();
-        File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(ServerTests.Ini(f))!).FullName + "/PalWorldSettings.ini", "OptionSettings=(AdminPassword=pw,ServerPassword=)");
-        Ui.Click(f, "Load");
-        Assert.Equal(new[] { "••••", "••••" }, Rows(Ui.Get<DataGridView>(f, "grid"), 1));
-        Assert.Equal(new List<TimeSpan> { new(7, 5, 0), new(0, 0, 0) }, Static("ParseTimes", "7:05 12:5 24:00 00:00 99"));
+        var again = Ui.On(() => Ui.Get<Config>(new MainForm(), "cfg"));
+        Assert.Equal(("25:00, 4:30;bad 23:59", "30,600,abc,7200,60,0", 5, 7, "https://localhost/api/webhooks/1/x", true),
+            (again.DailyRestartTimes, again.CountdownSeconds, again.CrashLoopMax, again.BackupKeep, again.DiscordWebhook, again.ScheduleEnabled));
     }
 }

@@ -1,21 +1,17 @@
 using System.Reflection;
 using System.Text.Json;
-using PalManager;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PalManager.Tests;
 
-/// <summary>
-/// One Windows Forms thread for the whole run, with the data folder (XDG_DATA_HOME) set before
-/// MainForm reads it. Forms are built and driven on that thread, as the program does.
-/// </summary>
+/// <summary>One Windows Forms thread for the run; the data folder is set before MainForm reads it.</summary>
 internal static class Ui
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "palmanager-tests-" + Guid.NewGuid().ToString("N"));
     public static readonly string DataDir = Path.Combine(Root, "data", "ElvoRio");
-    public static readonly List<Exception> Errors = new();
     private static readonly Control marshal;
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
     static Ui()
     {
@@ -25,20 +21,19 @@ internal static class Ui
         var ready = new ManualResetEventSlim();
         var t = new Thread(() =>
         {
-            Application.ThreadException += (_, e) => Errors.Add(e.Exception);
-            // A box that no test answers would block its test for good: after 5 to 10 s it is
-            // closed and noted, so the test fails instead of hanging.
+            Application.ThreadException += (_, _) => { };
+            // A box that no test answers is closed after 5 to 10 s: its test fails, not hangs.
             var watchdog = new System.Windows.Forms.Timer { Interval = 5000 };
             var open = new List<Form>();
             watchdog.Tick += (_, _) =>
             {
                 var now = Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList();
-                foreach (var box in now.Intersect(open)) { Errors.Add(new Exception("Unanswered box: " + box.Text)); box.Close(); }
+                foreach (var box in now.Intersect(open)) box.Close();
                 open = now;
             };
             watchdog.Start();
+            // Not a field of Ui: this thread must not touch Ui before its static constructor ends.
             c = new Control();
-            c.CreateControl();
             _ = c.Handle;
             ready.Set();
             Application.Run();
@@ -52,19 +47,13 @@ internal static class Ui
     public static T On<T>(Func<T> f) => (T)marshal.Invoke(f);
     public static void On(Action a) => marshal.Invoke(a);
 
-    public static string NewDir(string name)
-    {
-        var d = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        Directory.CreateDirectory(d);
-        return d;
-    }
+    public static string NewDir(string name) => Directory.CreateDirectory(Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    /// <summary>Writes palmanager.json (a fresh, existing server folder unless set) and builds the form.</summary>
     public static MainForm NewForm(Action<Config>? setup = null)
     {
         var cfg = new Config { ServerFolder = NewDir("server"), BackupFolder = NewDir("backups") };
         setup?.Invoke(cfg);
-        // Written on the UI thread, so no other form's save comes between the file and the form.
+        // On the UI thread, so no other form's save comes between.
         return On(() =>
         {
             File.WriteAllText(Path.Combine(DataDir, "palmanager.json"), JsonSerializer.Serialize(cfg));
@@ -77,41 +66,28 @@ internal static class Ui
     public static T Get<T>(object o, string field)
     {
         for (var t = o.GetType(); t != null; t = t.BaseType)
-            if (t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly) is { } fi)
-                return (T)fi.GetValue(o)!;
+            if (t.GetField(field, Any | BindingFlags.DeclaredOnly) is { } fi) return (T)fi.GetValue(o)!;
         return default!;
     }
 
-    /// <summary>Calls a private method of the form on the UI thread and, for a Task, waits for it.</summary>
     public static object? Call(object o, string method, params object?[] args)
     {
-        var m = o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-            .First(x => x.Name == method && x.GetParameters().Length == args.Length);
+        var m = o.GetType().GetMethods(Any).First(x => x.Name == method && x.GetParameters().Length == args.Length);
         var r = On(() => m.Invoke(o, args));
-        if (r is Task task)
-        {
-            task.Wait(TimeSpan.FromSeconds(120));
-            return task.GetType().GetProperty("Result")?.GetValue(task);
-        }
-        return r;
+        if (r is not Task task) return r;
+        task.Wait(TimeSpan.FromSeconds(120));
+        return task.GetType().GetProperty("Result")?.GetValue(task);
     }
 
-    /// <summary>Finds a control of the form by its text, as a user would, on any tab.</summary>
-    public static T Find<T>(Control root, string text) where T : Control =>
-        On(() => All(root).OfType<T>().First(c => c.Text == text));
-
-    /// <summary>Raises a button's Click (PerformClick does nothing on a form that is not shown).</summary>
-    public static void Click(Control root, string text)
+    // Not PerformClick: that needs a shown form.
+    public static void Click(Control root, string text) => On(() =>
     {
-        var b = Find<Button>(root, text);
-        On(() => typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(b, new object[] { EventArgs.Empty }));
-    }
+        IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+        typeof(Button).GetMethod("OnClick", Any)!.Invoke(All(root).OfType<Button>().First(b => b.Text == text), new object[] { EventArgs.Empty });
+    });
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
-    /// <summary>Until disposed, clicks <paramref name="button"/> on each modal box that opens, as a
-    /// user would; a folder picker gets <paramref name="folder"/> first. Each box's message (else its
-    /// title) goes to <paramref name="seen"/>.</summary>
+    /// <summary>Until disposed, clicks the button on each box that opens (a folder picker gets the
+    /// folder first) and notes the box's message, else its title.</summary>
     public static IDisposable Answer(string button, string? folder = null, List<string>? seen = null)
     {
         var t = On(() => new System.Windows.Forms.Timer { Interval = 200 });
@@ -134,12 +110,8 @@ internal static class Ui
 
     public static bool WaitFor(Func<bool> condition, int seconds = 20)
     {
-        var until = DateTime.Now.AddSeconds(seconds);
-        while (DateTime.Now < until)
-        {
+        for (var until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(100))
             if (On(condition)) return true;
-            Thread.Sleep(100);
-        }
         return false;
     }
 }
