@@ -78,10 +78,8 @@ public class HandOffTests : IDisposable
     {
         var dir = Path.Combine(Ui.NewDir("open"), "backups");
         var f = Ui.NewForm(c => c.BackupFolder = dir);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(ServerTests.Repo, "stubs") + Path.PathSeparator + path);
-        try { Ui.Click(f, "Open folder"); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(ServerTests.Repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Ui.Click(f, "Open folder");
         Assert.True(Directory.Exists(dir));
         Assert.DoesNotContain("Open failed", Ui.Log(f));
     }

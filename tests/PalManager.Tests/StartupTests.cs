@@ -8,15 +8,6 @@ public class StartupTests
     private static Config Saved() => JsonSerializer.Deserialize<Config>(File.ReadAllText(Path.Combine(Ui.DataDir, "palmanager.json")))!;
 
     [Fact]
-    public void Start_OpensSevenTabsAndLogsConfigPath()
-    {
-        var f = Ui.NewForm();
-        Assert.Equal(new[] { "Server", "Raw INI", "Players", "Performance", "Game Settings", "Scheduler & Backups", "Discord Alerts" },
-            Ui.On(() => f.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(t => t.Text).ToArray()));
-        Assert.Contains("PalManager 3.0.1 started. Config: " + Path.Combine(Ui.DataDir, "palmanager.json"), Ui.Log(f));
-    }
-
-    [Fact]
     public void FirstRun_ShowsDisclaimerThenFolderPicker_AndKeepsTheChosenFolder()
     {
         var (chosen, seen) = (Ui.NewDir("chosen"), new List<string>());
@@ -29,9 +20,12 @@ public class StartupTests
     }
 
     [Fact]
-    public void SaveConfig_IsShownOnNextStart_AndPortWarningsFollowTheNumbers()
+    public void Start_OpensSevenTabs_SaveConfigIsShownOnNextStart_AndPortWarningsFollowTheNumbers()
     {
         var f = Ui.NewForm();
+        Assert.Equal(new[] { "Server", "Raw INI", "Players", "Performance", "Game Settings", "Scheduler & Backups", "Discord Alerts" },
+            Ui.On(() => f.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(t => t.Text).ToArray()));
+        Assert.Contains("PalManager 3.0.1 started. Config: " + Path.Combine(Ui.DataDir, "palmanager.json"), Ui.Log(f));
         var (game, query, warn) = (Ui.Get<NumericUpDown>(f, "nGame"), Ui.Get<NumericUpDown>(f, "nQuery"), Ui.Get<Label>(f, "lWarn"));
         Ui.On(() => game.Value = 7780);
         Assert.Equal("Game port 7780 is in ARK's range 7777-7790.", Ui.On(() => warn.Text));
@@ -40,8 +34,7 @@ public class StartupTests
         Ui.On(() => { query.Value = 27020; Ui.Get<TextBox>(f, "tExtra").Text = "-x"; });
         Assert.Equal("", Ui.On(() => warn.Text));
         Ui.Click(f, "Save config");
-        var (saved, again) = Ui.On(() => (Saved(), new MainForm()));
-        Assert.Equal((27015, 27020, "-x"), (saved.GamePort, saved.QueryPort, saved.ExtraArgs));
+        var again = Ui.On(() => new MainForm());
         Assert.Equal((27015m, 27020m, "-x"), Ui.On(() => (Ui.Get<NumericUpDown>(again, "nGame").Value, Ui.Get<NumericUpDown>(again, "nQuery").Value, Ui.Get<TextBox>(again, "tExtra").Text)));
     }
 

@@ -22,16 +22,6 @@ internal static class Ui
         var t = new Thread(() =>
         {
             Application.ThreadException += (_, _) => { };
-            // A box that no test answers is closed after 5 to 10 s: its test fails, not hangs.
-            var watchdog = new System.Windows.Forms.Timer { Interval = 5000 };
-            var open = new List<Form>();
-            watchdog.Tick += (_, _) =>
-            {
-                var now = Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList();
-                foreach (var box in now.Intersect(open)) box.Close();
-                open = now;
-            };
-            watchdog.Start();
             // Not a field of Ui: this thread must not touch Ui before its static constructor ends.
             c = new Control();
             _ = c.Handle;
@@ -63,12 +53,7 @@ internal static class Ui
         });
     }
 
-    public static T Get<T>(object o, string field)
-    {
-        for (var t = o.GetType(); t != null; t = t.BaseType)
-            if (t.GetField(field, Any | BindingFlags.DeclaredOnly) is { } fi) return (T)fi.GetValue(o)!;
-        return default!;
-    }
+    public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)?.GetValue(o)!;
 
     public static object? Call(object o, string method, params object?[] args)
     {
@@ -86,8 +71,7 @@ internal static class Ui
         typeof(Button).GetMethod("OnClick", Any)!.Invoke(All(root).OfType<Button>().First(b => b.Text == text), new object[] { EventArgs.Empty });
     });
 
-    /// <summary>Until disposed, clicks the button on each box that opens (a folder picker gets the
-    /// folder first) and notes the box's message, else its title.</summary>
+    // Until disposed: notes each box's message (else title) and clicks the button.
     public static IDisposable Answer(string button, string? folder = null, List<string>? seen = null)
     {
         var t = On(() => new System.Windows.Forms.Timer { Interval = 200 });
