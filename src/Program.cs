@@ -46,6 +46,7 @@ public partial class MainForm : Form
         MaybeFirstRun();
 
         var tabs = new TabControl { Dock = DockStyle.Fill };
+        tabs.Layout += (_, _) => { foreach (Control page in tabs.Controls) page.Bounds = tabs.DisplayRectangle; };
         var tServer = new TabPage("Server") { BackColor = Bg };
         var tSettings = new TabPage("Raw INI") { BackColor = Bg };
         tabs.TabPages.Add(tServer); tabs.TabPages.Add(tSettings);
@@ -569,7 +570,7 @@ public partial class MainForm : Form
                 // already left makes this throw.
                 try { server.WaitForPipeDrain(); } catch { }
             }
-            catch (Exception ex) { Log("Pipe error: " + ex.Message); Thread.Sleep(1000); }
+            catch (Exception ex) when (ex is not ThreadAbortException) { Log("Pipe error: " + ex.Message); Thread.Sleep(1000); }
         }
     }
 

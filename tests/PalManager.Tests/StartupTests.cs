@@ -26,6 +26,8 @@ public class StartupTests
         Assert.Equal(new[] { "Server", "Raw INI", "Players", "Performance", "Game Settings", "Scheduler & Backups", "Discord Alerts" },
             Ui.On(() => f.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(t => t.Text).ToArray()));
         Assert.Contains("PalManager 3.0.1 started. Config: " + Path.Combine(Ui.DataDir, "palmanager.json"), Ui.Log(f));
+        var chart = Ui.Get<Control>(f, "chart");
+        Assert.True(Ui.On(() => chart.Parent!.Parent!.ClientRectangle.Contains(chart.Bounds)), "The Performance chart fits its page.");
         var (game, query, warn) = (Ui.Get<NumericUpDown>(f, "nGame"), Ui.Get<NumericUpDown>(f, "nQuery"), Ui.Get<Label>(f, "lWarn"));
         Ui.On(() => game.Value = 7780);
         Assert.Equal("Game port 7780 is in ARK's range 7777-7790.", Ui.On(() => warn.Text));
