@@ -226,10 +226,11 @@ public partial class MainForm : Form
                 var next = new List<string>();
                 if (times.Count > 0)
                 {
-                    // Each daily time is placed on today's date, and a time at or before now moves
-                    // to tomorrow, so the earliest future slot wins. With times 04:00 and 16:00 at
-                    // 10:00, today's 04:00 becomes tomorrow's and 16:00 today is chosen.
-                    var due = times.Select(t => now.Date + t).Select(d => d <= now ? d.AddDays(1) : d).Min();
+                    // Each daily time is placed on today's date, and a time whose minute has passed
+                    // moves to tomorrow, so the earliest slot not yet over wins and a slot can still
+                    // fire inside its own minute. With times 04:00 and 16:00 at 10:00, today's 04:00
+                    // becomes tomorrow's and 16:00 today is chosen.
+                    var due = times.Select(t => now.Date + t).Select(d => d.AddMinutes(1) <= now ? d.AddDays(1) : d).Min();
                     // The restart sequence has to begin as early as the longest countdown warning,
                     // so the trigger window is that many seconds before the due time. With no
                     // valid warnings it is zero, and the restart fires only once the due time
@@ -422,8 +423,8 @@ public partial class MainForm : Form
             // order may change between polls.
             var selectedUid = pGrid.CurrentRow?.Cells["userId"].Value as string;
             // The body is not null here, because Rest returns a body whenever ok is true.
-            var doc = JsonDocument.Parse(body!).RootElement;
-            var arr = doc.GetProperty("players");
+            using var doc = JsonDocument.Parse(body!);
+            var arr = doc.RootElement.GetProperty("players");
             pGrid.Rows.Clear();
             foreach (var p in arr.EnumerateArray())
             {

@@ -472,6 +472,7 @@ public partial class MainForm : Form
         if (FindRunning() == null) { Log("Not running."); return (true, "Not running"); }
         // Set before the REST calls, so a quick exit during shutdown is not counted as a crash.
         stopRequested = true;
+        bool accepted = false;
         var ini = ReadIni(out _);
         if (ini.TryGetValue("RESTAPIEnabled", out var rest) && rest.Equals("True", StringComparison.OrdinalIgnoreCase))
         {
@@ -490,7 +491,8 @@ public partial class MainForm : Form
                 // The server is asked to shut down after a 5-second in-game notice.
                 var sd = await http.PostAsync($"http://127.0.0.1:{port}/v1/api/shutdown", new StringContent("{\"waittime\":5,\"message\":\"Server shutting down\"}", Encoding.UTF8, "application/json"));
                 Log("Shutdown: " + (int)sd.StatusCode);
-                if (sd.IsSuccessStatusCode)
+                accepted = sd.IsSuccessStatusCode;
+                if (accepted)
                 {
                     // Waits up to about 30 seconds for the process to exit after the shutdown
                     // request is accepted.
@@ -508,9 +510,9 @@ public partial class MainForm : Form
 
         if (remote)   // never burn a prompt on an unattended stop
         {
-            // The stop flag is cleared again, so a server that keeps running is still watched for
-            // crashes.
-            stopRequested = false;
+            // The stop flag is cleared again unless the server accepted the shutdown, so a server
+            // that keeps running is still watched for crashes, and a slow shutdown is no crash.
+            if (!accepted) stopRequested = false;
             RefreshStatus();
             return (false, "Graceful stop failed or REST API disabled; needs forcestop");
         }
@@ -519,7 +521,7 @@ public partial class MainForm : Form
             try { FindRunning()?.Kill(true); Log("Process killed."); }
             catch (Exception ex) { Log("Kill failed: " + ex.Message); }
         }
-        else stopRequested = false;
+        else if (!accepted) stopRequested = false;
         RefreshStatus();
         // Success is decided by whether the process is actually gone, not by which path ran.
         return (FindRunning() == null, FindRunning() == null ? "Stopped" : "Still running");

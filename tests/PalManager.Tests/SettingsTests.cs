@@ -87,7 +87,7 @@ public class SettingsTests
         });
         Ui.Click(f, "Save config");
         var now = DateTime.Now;
-        var due = new[] { new TimeSpan(4, 30, 0), new TimeSpan(23, 59, 0) }.Select(t => now.Date + t).Select(d => d <= now ? d.AddDays(1) : d).Min();
+        var due = new[] { new TimeSpan(4, 30, 0), new TimeSpan(23, 59, 0) }.Select(t => now.Date + t).Select(d => d.AddMinutes(1) <= now ? d.AddDays(1) : d).Min();
         Assert.True(Ui.WaitFor(() => Ui.Get<Label>(f, "lSchedInfo").Text == $"Scheduled: next daily restart {due:ddd HH:mm}"));
         Assert.Equal(new List<int> { 600, 60, 30 }, Ui.Call(f, "Countdown"));
 
