@@ -43,19 +43,19 @@ public partial class MainForm : Form
     {
         var c = new CheckBox { Text = t, Left = x, Top = y, AutoSize = true, Checked = v, ForeColor = Fg };
         p.Controls.Add(c);
-        c.CheckedChanged += (_, _) => { ApplyV3(); SaveCfg(); };
+        c.CheckedChanged += (_, _) => { ApplyAdminTabs(); SaveCfg(); };
         return c;
     }
     private NumericUpDown NV(Control p, int x, int y, int v, int min, int max)
     {
         var n = new NumericUpDown { Left = x, Top = y, Width = 80, Minimum = min, Maximum = max, Value = Math.Clamp(v, min, max), BackColor = Panel2, ForeColor = Fg };
         p.Controls.Add(n);
-        n.ValueChanged += (_, _) => { ApplyV3(); };
+        n.ValueChanged += (_, _) => { ApplyAdminTabs(); };
         return n;
     }
 
-    // ---------- v3 UI ----------
-    private void BuildV3Tabs(TabControl tabs)
+    // ---------- admin tabs ----------
+    private void BuildAdminTabs(TabControl tabs)
     {
         // Players
         var tp = Page(tabs, "Players");
@@ -112,7 +112,7 @@ public partial class MainForm : Form
         B(sc, "Browse...", 680, 258, 90, (_, _) =>
         {
             using var dlg = new FolderBrowserDialog() { SelectedPath = tBackupDir.Text };
-            if (dlg.ShowDialog() == DialogResult.OK) { tBackupDir.Text = dlg.SelectedPath; ApplyV3(); SaveCfg(); }
+            if (dlg.ShowDialog() == DialogResult.OK) { tBackupDir.Text = dlg.SelectedPath; ApplyAdminTabs(); SaveCfg(); }
         });
         B(sc, "Backup now", 780, 258, 110, async (_, _) => await RunBackup(false));
         B(sc, "Open folder", 898, 258, 110, (_, _) => { try { Directory.CreateDirectory(BackupDir); Process.Start("explorer.exe", BackupDir); } catch (Exception ex) { Log("Open failed: " + ex.Message); } });
@@ -127,11 +127,11 @@ public partial class MainForm : Form
         L(di, "Webhook URL:", 12, 46);
         tWebhook = T(di, 110, 44, 700, cfg.DiscordWebhook);
         tWebhook.UseSystemPasswordChar = true;
-        tWebhook.Leave += (_, _) => { ApplyV3(); SaveCfg(); };
+        tWebhook.Leave += (_, _) => { ApplyAdminTabs(); SaveCfg(); };
         var cShow = new CheckBox { Text = "Show", Left = 820, Top = 46, AutoSize = true, ForeColor = Fg };
         cShow.CheckedChanged += (_, _) => tWebhook.UseSystemPasswordChar = !cShow.Checked;
         di.Controls.Add(cShow);
-        B(di, "Send test alert", 12, 80, 140, async (_, _) => { ApplyV3(); SaveCfg(); bool ok = await SendDiscord("✅ PalManager v3 test alert."); Log(ok ? "Discord test sent." : "Discord test failed (check webhook URL)."); });
+        B(di, "Send test alert", 12, 80, 140, async (_, _) => { ApplyAdminTabs(); SaveCfg(); bool ok = await SendDiscord("✅ PalManager v3 test alert."); Log(ok ? "Discord test sent." : "Discord test failed (check webhook URL)."); });
         L(di, "The webhook URL is stored in palmanager.json in your ElvoRio data folder. It is never written to the log.", 12, 124);
     }
 
@@ -139,7 +139,7 @@ public partial class MainForm : Form
 
     private string SaveGamesDir => Path.Combine(cfg.ServerFolder, "Pal", "Saved", "SaveGames");
 
-    private void ApplyV3()
+    private void ApplyAdminTabs()
     {
         if (cSched == null) return;
         cfg.ScheduleEnabled = cSched.Checked;
@@ -157,7 +157,7 @@ public partial class MainForm : Form
         cfg.PlayersRefreshSec = (int)nPlayersSec.Value;
     }
 
-    private void InitV3()
+    private void StartTimers()
     {
         var t = new System.Windows.Forms.Timer { Interval = 1000 };
         t.Tick += async (_, _) => await Tick1s();
@@ -470,7 +470,7 @@ public partial class MainForm : Form
         if (backupRunning) return (false, "Backup already running");
         // Pulls the current UI values first, so a folder or keep count typed but not yet saved is
         // used.
-        ApplyV3();
+        ApplyAdminTabs();
         var src = SaveGamesDir; var dir = BackupDir; var keep = cfg.BackupKeep;
         // backupRunning is not set yet at this point, so returning here needs no cleanup.
         if (!Directory.Exists(src)) { Log("Backup skipped: SaveGames folder not found: " + src); return (false, "SaveGames folder not found"); }

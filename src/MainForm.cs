@@ -58,7 +58,7 @@ public partial class MainForm : Form
         BuildSettings(tSettings);
         // Must run after BuildMain, because Apply and the status refresh use controls created
         // there.
-        BuildV3Tabs(tabs);   // v3: Players, Performance, Game Settings, Scheduler/Backups, Discord
+        BuildAdminTabs(tabs);   // Players, Performance, Game Settings, Scheduler/Backups, Discord
 
         var t = new System.Windows.Forms.Timer { Interval = 2000 };
         t.Tick += (_, _) => RefreshStatus();
@@ -69,7 +69,7 @@ public partial class MainForm : Form
         RefreshStatus();
         Directory.CreateDirectory(BaseDir);
         Log("PalManager 3.0.1 started. Config: " + CfgPath);
-        InitV3();
+        StartTimers();
         // The pipe thread starts only once the form is shown. This means Invoke calls from remote
         // commands have a window handle to marshal to.
         Shown += (_, _) =>
@@ -264,7 +264,7 @@ public partial class MainForm : Form
         cfg.ExtraArgs = tExtra.Text;
         cfg.SteamCmdPath = tSteamCmd.Text.Trim();
         cfg.AutoRestart = cAuto.Checked;
-        ApplyV3();
+        ApplyAdminTabs();
     }
 
     private void Log(string s)
