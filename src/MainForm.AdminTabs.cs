@@ -567,7 +567,6 @@ public partial class MainForm : Form
         }
     }
     // ---------- game settings editor (typed) ----------
-    private record SettingDef(string Key, string Label, string Kind, double Min, double Max, string[]? Options, bool Secret);
 
     /// <summary>
     /// Key order sets the on-screen layout, which is two per row, left then right. Min and Max
