@@ -200,13 +200,10 @@ public partial class MainForm : Form
     // -------------------------------------------------------------- helpers
     private void MaybeFirstRun()
     {
-        const string url = "https://welvanor.com/tip";
         // The first-run prompt is skipped whenever the configured server folder already exists.
         if (!string.IsNullOrWhiteSpace(cfg.ServerFolder) && Directory.Exists(cfg.ServerFolder)) return;
         MessageBox.Show(this,
-            "PalManager is unofficial fan-made software. It is not affiliated with, endorsed by, or sponsored by Pocketpair, Inc. Palworld and related marks are property of Pocketpair.\n\n" +
-            "This tool does not bundle Palworld server files or SteamCMD. SteamCMD is downloaded at runtime from Valve when you choose to install or update a dedicated server.\n\n" +
-            "Tips (optional): " + url,
+            PalProduct.Disclaimer,
             "PalManager", MessageBoxButtons.OK, MessageBoxIcon.Information);
         using var dlg = new FolderBrowserDialog { Description = "Select your Palworld dedicated server folder, or an empty folder to install into with SteamCMD." };
         if (dlg.ShowDialog(this) == DialogResult.OK)
@@ -218,14 +215,11 @@ public partial class MainForm : Form
 
     private void ShowAbout()
     {
-        const string url = "https://welvanor.com/tip";
         if (MessageBox.Show(this,
-            "PalManager is unofficial fan-made software. It is not affiliated with, endorsed by, or sponsored by Pocketpair, Inc. Palworld and related marks are property of Pocketpair.\n\n" +
-            "This tool does not bundle Palworld server files or SteamCMD. SteamCMD is downloaded at runtime from Valve when you choose to install or update a dedicated server.\n\n" +
-            "Tips (optional): " + url + "\n\nOpen the tip page?",
+            PalProduct.Disclaimer + "\n\nOpen the tip page?",
             "About PalManager", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
         {
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+            try { Process.Start(new ProcessStartInfo(PalProduct.TipUrl) { UseShellExecute = true }); } catch { }
         }
     }
 
