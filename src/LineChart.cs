@@ -36,7 +36,7 @@ class LineChart : Control
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         int h = Height - 30, w = Width - 70, x0 = 50, y0 = 10;
 
-        void Draw(List<float> v, float max, Color by)
+        void Draw(List<float> v, float max, Color color)
         {
             // DrawLines needs at least two points.
             if (v.Count < 2) return;
@@ -47,7 +47,7 @@ class LineChart : Control
             for (int i = 0; i < v.Count; i++)
                 raw[i] = new PointF(x0 + (float)(w * (i + MaxPoints - v.Count)) / (MaxPoints - 1),
                                     y0 + h - h * Math.Clamp(v[i] / max, 0f, 1f));
-            using var pen = new Pen(by, 1.6f);
+            using var pen = new Pen(color, 1.6f);
             g.DrawLines(pen, raw);            // straight connected segments
         }
 

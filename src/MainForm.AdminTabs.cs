@@ -497,7 +497,7 @@ public partial class MainForm : Form
                 int n = 0;
                 // Stream to a .tmp, flush, then atomic rename — never leave a corrupt palworld-save-*.zip.
                 using (var fs = new FileStream(zip + ".tmp", FileMode.Create))
-                using (var fsz = new System.IO.Compression.ZipArchive(fs, ZipArchiveMode.Create))
+                using (var archive = new ZipArchive(fs, ZipArchiveMode.Create))
                     foreach (var f in Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories))
                     {
                         try
@@ -508,7 +508,7 @@ public partial class MainForm : Form
                             using var rd = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
                             // Entry paths are relative to SaveGames and use forward slashes, as
                             // zip readers expect.
-                            using var ws = fsz.CreateEntry(Path.GetRelativePath(src, f).Replace('\\', '/'), CompressionLevel.Optimal).Open();
+                            using var ws = archive.CreateEntry(Path.GetRelativePath(src, f).Replace('\\', '/'), CompressionLevel.Optimal).Open();
                             rd.CopyTo(ws); n++;
                         }
                         catch { /* file mid-write; skip */ }

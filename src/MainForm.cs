@@ -347,7 +347,7 @@ public partial class MainForm : Form
     {
         // Fixed flags come first. Extra args come last, so they can repeat or follow the built-in
         // ones.
-        var sb = new System.Text.StringBuilder($"Pal -port={cfg.GamePort} -publicport={cfg.PublicPort} -queryport={cfg.QueryPort} -players={cfg.MaxPlayers}");
+        var sb = new StringBuilder($"Pal -port={cfg.GamePort} -publicport={cfg.PublicPort} -queryport={cfg.QueryPort} -players={cfg.MaxPlayers}");
         if (cfg.PublicLobby) sb.Append(" -publiclobby");
         sb.Append(" -logformat=Text -unattended -nocrashreporter -NoCrashDialog");
         if (!string.IsNullOrWhiteSpace(cfg.ExtraArgs)) sb.Append(' ').Append(cfg.ExtraArgs.Trim());
@@ -696,7 +696,7 @@ public partial class MainForm : Form
     private static List<string> SplitOptions(string s)
     {
         var list = new List<string>();
-        var cur = new System.Text.StringBuilder();
+        var cur = new StringBuilder();
         bool q = false; int depth = 0;
         foreach (char c in s)
         {

@@ -66,8 +66,7 @@ internal static class Program
         // Best effort: kernel32 is missing outside Windows (Mono), where the console is already ours.
         try { AttachConsole(-1); } catch { }
         const string FallbackJson = "{\"ok\":false,\"state\":\"unknown\",\"pid\":null,\"uptime\":null,\"ramMB\":null,\"msg\":\"PalManager not running\"}";
-        var first = SendCmd(cmd, 3000) ?? FallbackJson;
-        var result = first;
+        var result = SendCmd(cmd, 3000) ?? FallbackJson;
         // Reply file and console writes are best effort; a failure in one does not stop the exit
         // code.
         try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "palmanager-reply.txt"), result); } catch { }
